@@ -10,7 +10,7 @@ namespace Privivio.Data.EntityFramework.Blazor;
 /// Hands out contexts bound to a versioned copy of the database file, swapping in the stored copy
 /// from private storage when another tab was the last one to save.
 /// </summary>
-public class PrivivioBlazorDbContextFactory<TContext> : IPrivivioBlazorDbContextFactory<TContext> where TContext : DbContext
+public class PrivivioBlazorDbContextFactory<TContext> : IPrivivioBlazorSavedDbContextFactory<TContext> where TContext : DbContext
 {
     /// <summary>
     /// Static, so every factory in this tab shares one id; another tab gets a different one.
@@ -41,6 +41,8 @@ public class PrivivioBlazorDbContextFactory<TContext> : IPrivivioBlazorDbContext
     /// deleted one, e.g. "app.db_v0" becomes "app.db_v1".
     /// </summary>
     private static string VersionedFilename => $@"{FileName}_v{DbVersion}";
+
+    public string CurrentDbFilePath => VersionedFilename;
 
     private static string ConnexionString => "Data Source=" + VersionedFilename;
 
