@@ -10,6 +10,11 @@ namespace Privivio.Data.EntityFramework.Blazor
   {
     private IPrivivioBlazorDbContextFactory<TDbContext> BlazorFactory;
 
+    protected AbstractBlazorDao(IPrivivioBlazorDbContextFactory<TDbContext> blazorFactory)
+    {
+      BlazorFactory = blazorFactory;
+    }
+
     protected override async Task BeforeRequest(CancellationToken cancellationToken = default)
     {
       // A context exists only from an earlier request; when another writer has moved the shared

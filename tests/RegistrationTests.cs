@@ -1,5 +1,5 @@
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Privivio.Data.EntityFramework.Blazor.Example;
 using System;
 using Xunit;
 
@@ -7,15 +7,11 @@ namespace Privivio.Data.EntityFramework.Blazor.Tests
 {
   public class RegistrationTests
   {
-    private class PlainContext : DbContext, IDaoContext
-    {
-    }
-
     [Fact]
     public void BothRegistrationsRefuseOutsideABrowser()
     {
-      var saved = Assert.Throws<SystemException>(() => new ServiceCollection().AddPrivivioBlazorSavedDbContextFactory<PlainContext>());
-      var unsaved = Assert.Throws<SystemException>(() => new ServiceCollection().AddPrivivioBlazorUnsavedDbContextFactory<PlainContext>());
+      var saved = Assert.Throws<SystemException>(() => new ServiceCollection().AddPrivivioBlazorSavedDbContextFactory<ShoppingContext>());
+      var unsaved = Assert.Throws<SystemException>(() => new ServiceCollection().AddPrivivioBlazorUnsavedDbContextFactory<ShoppingContext>());
       Assert.Equal("Unsupported OperatingSystem", saved.Message);
       Assert.Equal("Unsupported OperatingSystem", unsaved.Message);
     }
