@@ -8,13 +8,10 @@ namespace Privivio.Data.EntityFramework.Blazor
 {
   public static class IServiceCollectionPrivivioBlazorBlazorExtension
   {
-    /// <summary>
-    /// Despite its message, this overload registers the unsaved factory, not the saved one.
-    /// </summary>
     [Obsolete("Use AddPrivivioBlazorSavedDbContextFactory instead")]
     public static IServiceCollection AddPrivivioBlazorDbContextFactory<TContext>(this IServiceCollection services, Action<IServiceProvider, DbContextOptionsBuilder> optionsAction)
     where TContext : DbContext
-    => AddPrivivioBlazorUnsavedDbContextFactory<TContext>(services, optionsAction);
+    => AddPrivivioBlazorSavedDbContextFactory<TContext>(services, optionsAction);
     /// <summary>
     /// Registers the factory whose database is copied to the origin private file system and whose
     /// changes are announced to other tabs through local storage.

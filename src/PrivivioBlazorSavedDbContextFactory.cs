@@ -41,39 +41,44 @@ namespace Privivio.Data.EntityFramework.Blazor
     public override async Task<TContext> CreateDbContextAsync(CancellationToken cancellationToken = default)
     {
       await _semaphore.WaitAsync(cancellationToken);
-      await CheckForStartupTaskAsync();
-
-      // The old file is deleted before the version moves on; the stored copy is then restored and
-      // written into the new versioned file, and this instance marks itself as up to date.
-      if (UpdatedByAnotherOne(cancellationToken))
+      try
       {
-        File.Delete(_VersionedFilename);
-        _DbVersion++;
-        await _opfsService.RestoreFileToLocalFs(_BackupFile, _FileName);
-        await DoSwap(_BackupConnexionString, _ConnexionString, cancellationToken);
-        File.Delete(_BackupFile);
-        _localStorageService[_UpdaterTag] = _contextId;
+        await CheckForStartupTaskAsync();
+
+        // The old file is deleted before the version moves on; the stored copy is then restored and
+        // written into the new versioned file, and this instance marks itself as up to date.
+        if (UpdatedByAnotherOne(cancellationToken))
+        {
+          File.Delete(_VersionedFilename);
+          _DbVersion++;
+          await _opfsService.RestoreFileToLocalFs(_BackupFile, _FileName);
+          await DoSwap(_BackupConnexionString, _ConnexionString, cancellationToken);
+          File.Delete(_BackupFile);
+          _localStorageService[_UpdaterTag] = _contextId;
+        }
+
+        var ctx = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        ctx.Database.SetConnectionString(_ConnexionString);
+
+
+        bool migrate = false;
+        var pending = await ctx.Database.GetPendingMigrationsAsync(cancellationToken);
+        foreach (var p in pending)
+        {
+          Console.WriteLine("Not applied Migration : " + p);
+          migrate = true;
+        }
+        if (migrate)
+        {
+          Console.WriteLine("Apply Migrations");
+          await ctx.Database.MigrateAsync(cancellationToken);
+        }
+        return ctx;
       }
-
-      var ctx = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
-      ctx.Database.SetConnectionString(_ConnexionString);
-
-
-      bool migrate = false;
-      var pending = await ctx.Database.GetPendingMigrationsAsync(cancellationToken);
-      foreach (var p in pending)
+      finally
       {
-        Console.WriteLine("Not applied Migration : " + p);
-        migrate = true;
+        _semaphore.Release(1);
       }
-      if (migrate)
-      {
-        Console.WriteLine("Apply Migrations");
-        await ctx.Database.MigrateAsync(cancellationToken);
-      }
-      // The semaphore is not released when an earlier step throws.
-      _semaphore.Release(1);
-      return ctx;
     }
 
     public async Task SyncDbToCacheAsync(CancellationToken cancellationToken = default)

@@ -26,18 +26,24 @@ namespace Privivio.Data.EntityFramework.Blazor
     public override async Task<TContext> CreateDbContextAsync(CancellationToken cancellationToken = default)
     {
       await _semaphore.WaitAsync(cancellationToken);
-      await CheckForStartupTaskAsync();
-      if (UpdatedByAnotherOne(cancellationToken))
+      try
       {
-        File.Delete(_VersionedFilename);
-        _DbVersion++;
-        _updated = false;
+        await CheckForStartupTaskAsync();
+        if (UpdatedByAnotherOne(cancellationToken))
+        {
+          File.Delete(_VersionedFilename);
+          _DbVersion++;
+          _updated = false;
+        }
+        var ctx = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        ctx.Database.SetConnectionString(_ConnexionString);
+        await ApplyMigrations(ctx, cancellationToken);
+        return ctx;
       }
-      var ctx = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
-      ctx.Database.SetConnectionString(_ConnexionString);
-      await ApplyMigrations(ctx, cancellationToken);
-      _semaphore.Release(1);
-      return ctx;
+      finally
+      {
+        _semaphore.Release(1);
+      }
     }
 
     public override async Task LoadDatabase(Stream database, CancellationToken cancellationToken = default)

@@ -1,0 +1,30 @@
+using Microsoft.Data.Sqlite;
+using Privivio.Data.EntityFramework.Blazor.Example;
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Privivio.Data.EntityFramework.Blazor.Tests
+{
+  public class FailedContextTests : FolderTest
+  {
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task AFailedContextLeavesTheFactoryWorking(bool saved)
+    {
+      IPrivivioBlazorDbContextFactory<ShoppingContext> factory = saved ? _Saved() : _Unsaved();
+      await factory.LoadDatabase(new MemoryStream(new byte[4096]));
+      await Assert.ThrowsAsync<SqliteException>(() => factory.CreateDbContextAsync());
+
+      var next = Task.Run(async () =>
+      {
+        await factory.LoadDatabase(_Database("eggs"));
+        return await _Names(factory.CreateDbContextAsync());
+      });
+
+      Assert.Equal(["eggs"], await next.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+  }
+}
