@@ -9,11 +9,12 @@ using System.IO;
 
 // Does an app's part: the registration extensions refuse outside a browser, so the services they
 // would register are registered here by hand, over the stand-ins of the browser's storage.
+var unsaved = args.Length > 0 && args[0] == "--unsaved";
 var services = new ServiceCollection();
 services.AddDbContextFactory<ShoppingContext>(options => options.UseSqlite("Data Source=shopping.db"));
 services.RegisterJsStorageServices();
 services.RegisterOriginPrivateFileSystemServices();
-if (args.Length > 0 && args[0] == "--unsaved")
+if (unsaved)
   services.AddSingleton<IPrivivioBlazorDbContextFactory<ShoppingContext>, PrivivioBlazorUnsavedDbContextFactory<ShoppingContext>>();
 else
   services.AddSingleton<IPrivivioBlazorDbContextFactory<ShoppingContext>, PrivivioBlazorSavedDbContextFactory<ShoppingContext>>();
@@ -22,7 +23,7 @@ services.AddTransient<ItemDao>();
 using var provider = services.BuildServiceProvider();
 var factory = provider.GetRequiredService<IPrivivioBlazorDbContextFactory<ShoppingContext>>();
 var dao = provider.GetRequiredService<ItemDao>();
-for (int i = args.Length > 0 && args[0] == "--unsaved" ? 1 : 0; i < args.Length; i++)
+for (int i = unsaved ? 1 : 0; i < args.Length; i++)
 {
   switch (args[i])
   {

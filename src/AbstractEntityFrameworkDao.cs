@@ -54,6 +54,8 @@ namespace Privivio.Data.EntityFramework
       await _transaction.RollbackAsync(cancellationToken);
       await _transaction.DisposeAsync();
       _transaction = null;
+      // What the transaction saved is gone from the database, so the context forgets it too.
+      Context.ChangeTracker.Clear();
     }
   }
 }

@@ -19,7 +19,7 @@ namespace Privivio.Data.EntityFramework.Blazor.Tests
     }
 
     [Fact]
-    public async Task AWriteInATransactionIsPublishedOnlyOnCommit()
+    public async Task AWriteInATransactionIsPublishedOnlyOnCommitAndARollbackPublishesNothing()
     {
       var dao = new ItemDao(_Saved());
       await dao.AddAsync("milk");
@@ -30,6 +30,12 @@ namespace Privivio.Data.EntityFramework.Blazor.Tests
 
       await dao.CommitTransactionAsync();
       Assert.Equal(["milk", "eggs"], await _StoredNames());
+
+      await dao.BeginTransactionAsync();
+      await dao.AddAsync("bread");
+      await dao.RollbackTransactionAsync();
+      await dao.AddAsync("butter");
+      Assert.Equal(["milk", "eggs", "butter"], await _StoredNames());
     }
   }
 }
