@@ -16,6 +16,11 @@ public class PrivivioBlazorDbContextFactory<TContext> : IPrivivioBlazorSavedDbCo
     /// Static, so every factory in this tab shares one id; another tab gets a different one.
     /// </summary>
     private static readonly string _contextId = Guid.NewGuid().ToString();
+    /// <summary>
+    /// The tag of the copy that this tab's file holds: the last one it saved or reloaded. It starts
+    /// as the tab's id, which no stored tag equals, so the first context reloads the stored copy.
+    /// </summary>
+    private static string _knownTag = _contextId;
     private readonly IDbContextFactory<TContext> _dbContextFactory;
     private readonly IOriginPrivateFileSystemService _opfsService;
     private readonly ILocalStorageService _localStorageService;
@@ -53,79 +58,102 @@ public class PrivivioBlazorDbContextFactory<TContext> : IPrivivioBlazorSavedDbCo
     public async Task<TContext> CreateDbContextAsync(CancellationToken cancellationToken = default)
     {
         await _semaphore.WaitAsync(cancellationToken);
-
-        await CheckForStartupTaskAsync();
-
-        // The tag holds the id of the last writer, so a mismatch means the stored copy is newer
-        // than the local file.
-        if (UpdatedByAnotherOne(cancellationToken))
+        TContext ctx = null;
+        try
         {
-            File.Delete(VersionedFilename);
-            DbVersion++;
-            // Restored under the backup name first, then copied by SQLite backup into the new
-            // versioned file.
-            await _opfsService.RestoreFileToLocalFs(BackupFile, FileName);
-            await DoSwap(BackupConnexionString, ConnexionString, cancellationToken);
-            File.Delete(BackupFile);
-            // Claiming the tag stops the next call from reloading the same copy.
-            _localStorageService[UpdaterTag] = _contextId;
+            await CheckForStartupTaskAsync();
+
+            // The tag changes with every save, so a tag other than the one this tab knows means the
+            // stored copy is newer than the local file.
+            if (UpdatedByAnotherOne(cancellationToken))
+            {
+                string tag = _localStorageService[UpdaterTag];
+                File.Delete(VersionedFilename);
+                DbVersion++;
+                // Restored under the backup name first, then copied by SQLite backup into the new
+                // versioned file.
+                await _opfsService.RestoreFileToLocalFs(BackupFile, FileName);
+                await DoSwap(BackupConnexionString, ConnexionString, cancellationToken);
+                File.Delete(BackupFile);
+                // Knowing the tag stops the next call from reloading the same copy; the tag itself
+                // stays, so other tabs don't reload a copy that only was read.
+                _knownTag = tag;
+            }
+
+            ctx = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+
+            ctx.Database.SetConnectionString(ConnexionString);
+
+            bool migrate = false;
+
+            foreach (string pendingMigration in await ctx.Database.GetPendingMigrationsAsync(cancellationToken))
+            {
+                System.Console.WriteLine("Not applied Migration : " + pendingMigration);
+                migrate = true;
+            }
+
+            if (migrate)
+            {
+                System.Console.WriteLine("Apply Migrations");
+                await ctx.Database.MigrateAsync(cancellationToken);
+            }
+
+            return ctx;
         }
-
-        TContext ctx = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
-
-        ctx.Database.SetConnectionString(ConnexionString);
-
-        bool migrate = false;
-
-        foreach (string pendingMigration in await ctx.Database.GetPendingMigrationsAsync(cancellationToken))
+        catch
         {
-            System.Console.WriteLine("Not applied Migration : " + pendingMigration);
-            migrate = true;
+            if (ctx != null)
+                await ctx.DisposeAsync();
+            throw;
         }
-
-        if (migrate)
+        finally
         {
-            System.Console.WriteLine("Apply Migrations");
-            await ctx.Database.MigrateAsync(cancellationToken);
+            _semaphore.Release(1);
         }
-
-        _semaphore.Release(1);
-
-        return ctx;
     }
 
     public async Task SyncDbToCacheAsync(CancellationToken cancellationToken = default)
     {
         await _semaphore.WaitAsync(cancellationToken);
+        try
+        {
+            await CheckForStartupTaskAsync();
 
-        await CheckForStartupTaskAsync();
+            // A random suffix keeps each snapshot file name unique.
+            string backupName = BackupFile + "-" + Guid.NewGuid().ToString().Split('-')[0];
 
-        // A random suffix keeps each snapshot file name unique.
-        string backupName = BackupFile + "-" + Guid.NewGuid().ToString().Split('-')[0];
-        
-        // The live file is copied through SQLite's backup API so the snapshot is consistent while
-        // it is saved.
-        await DoSwap(ConnexionString, "Data Source=" + backupName, cancellationToken);
-        await _opfsService.SaveFileFromLocalFs(backupName, FileName);
-        File.Delete(backupName);
+            // The live file is copied through SQLite's backup API so the snapshot is consistent while
+            // it is saved.
+            try
+            {
+                await DoSwap(ConnexionString, "Data Source=" + backupName, cancellationToken);
+                await _opfsService.SaveFileFromLocalFs(backupName, FileName);
+            }
+            finally
+            {
+                File.Delete(backupName);
+            }
 
-        _localStorageService[UpdaterTag] = _contextId;
-        
-        _semaphore.Release(1);
+            _knownTag = _contextId + "_" + Guid.NewGuid();
+            _localStorageService[UpdaterTag] = _knownTag;
+        }
+        finally
+        {
+            _semaphore.Release(1);
+        }
     }
 
     public async Task LoadDatabase(Stream database, CancellationToken cancellationToken = default)
     {
         await CheckForStartupTaskAsync();
-        // An empty tag never equals a context id, so every tab reloads the stored file on its next
-        // context.
-        _localStorageService[UpdaterTag] = "";
+        // A new tag that no tab knows makes every tab reload the stored file on its next context.
+        _localStorageService[UpdaterTag] = Guid.NewGuid().ToString();
         await _opfsService.SaveFile(database, FileName);
     }
 
     public bool UpdatedByAnotherOne(CancellationToken cancellationToken = default)
     {
-        return _localStorageService[UpdaterTag] != _contextId;
+        return _localStorageService[UpdaterTag] != _knownTag;
     }
 
     private static async Task DoSwap(string source, string target, CancellationToken cancellationToken = default)

@@ -26,6 +26,7 @@ namespace Privivio.Data.EntityFramework.Blazor
     public override async Task<TContext> CreateDbContextAsync(CancellationToken cancellationToken = default)
     {
       await _semaphore.WaitAsync(cancellationToken);
+      TContext ctx = null;
       try
       {
         await CheckForStartupTaskAsync();
@@ -35,10 +36,18 @@ namespace Privivio.Data.EntityFramework.Blazor
           _DbVersion++;
           _updated = false;
         }
-        var ctx = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        ctx = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         ctx.Database.SetConnectionString(_ConnexionString);
         await ApplyMigrations(ctx, cancellationToken);
         return ctx;
+      }
+      catch
+      {
+        if (ctx != null)
+        {
+          await ctx.DisposeAsync();
+        }
+        throw;
       }
       finally
       {
@@ -61,7 +70,7 @@ namespace Privivio.Data.EntityFramework.Blazor
         using var file = File.OpenWrite(_UpdatedFile);
         await database.CopyToAsync(file, cancellationToken);
       }
-      catch (OperationCanceledException)
+      catch
       {
         File.Delete(_UpdatedFile);
         _semaphore.Release(1);

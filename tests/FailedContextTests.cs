@@ -26,5 +26,20 @@ namespace Privivio.Data.EntityFramework.Blazor.Tests
 
       Assert.Equal(["eggs"], await next.WaitAsync(TimeSpan.FromSeconds(10)));
     }
+
+    [Fact]
+    public async Task AFailedSyncLeavesNoSnapshotAndTheFactoryWorking()
+    {
+      var factory = _Saved();
+      await new ItemDao(factory).AddAsync("milk");
+      Directory.Delete(Path.Combine(_folder, "opfs"), true);
+
+      await Assert.ThrowsAsync<DirectoryNotFoundException>(() => factory.SyncDbToCacheAsync());
+      Assert.Empty(Directory.GetFiles(_folder, "*_bak-*"));
+
+      Directory.CreateDirectory(Path.Combine(_folder, "opfs"));
+      await factory.SyncDbToCacheAsync().WaitAsync(TimeSpan.FromSeconds(10));
+      Assert.Equal(["milk"], await _StoredNames());
+    }
   }
 }

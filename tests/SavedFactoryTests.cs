@@ -1,4 +1,6 @@
+using Microsoft.Data.Sqlite;
 using Privivio.Data.EntityFramework.Blazor.Example;
+using System;
 using System.IO;
 using System.Threading.Tasks;
 using Xunit;
@@ -31,6 +33,24 @@ namespace Privivio.Data.EntityFramework.Blazor.Tests
 
       Assert.Equal(["eggs"], await _Names(loading.CreateDbContextAsync()));
       Assert.Equal(["eggs"], await _Names(other.CreateDbContextAsync()));
+
+      await loading.LoadDatabase(_Database("bread"));
+      Assert.Equal(["bread"], await _Names(other.CreateDbContextAsync()));
+    }
+
+    [Fact]
+    public async Task ReadingWhatAnotherPublishedMakesNoOneReloadButTheNextWriteDoes()
+    {
+      var writer = _Saved();
+      var reader = _Saved();
+      await new ItemDao(writer).AddAsync("milk");
+      _ForgetLocalFiles();
+
+      Assert.Equal(["milk"], await _Names(reader.CreateDbContextAsync()));
+      Assert.False(writer.UpdatedByAnotherOne());
+
+      await new ItemDao(writer).AddAsync("eggs");
+      Assert.True(reader.UpdatedByAnotherOne());
     }
 
     [Fact]
@@ -42,10 +62,16 @@ namespace Privivio.Data.EntityFramework.Blazor.Tests
     }
 
     [Fact]
-    public async Task TheEarlierSavedFactoryPublishesThroughADao()
+    public async Task TheEarlierSavedFactoryPublishesThroughADaoAndOutlivesAFailedContext()
     {
-      await new ItemDao(new PrivivioBlazorDbContextFactory<ShoppingContext>(_EfFactory("Data Source=" + _DataSource), _Opfs, _LocalStorage)).AddAsync("milk");
+      var factory = new PrivivioBlazorDbContextFactory<ShoppingContext>(_EfFactory("Data Source=" + _DataSource), _Opfs, _LocalStorage);
+      await new ItemDao(factory).AddAsync("milk");
       Assert.Equal(["milk"], await _StoredNames());
+
+      await factory.LoadDatabase(new MemoryStream(new byte[4096]));
+      await Assert.ThrowsAsync<SqliteException>(() => factory.CreateDbContextAsync());
+      await factory.LoadDatabase(_Database("eggs"));
+      Assert.Equal(["eggs"], await _Names(factory.CreateDbContextAsync().WaitAsync(TimeSpan.FromSeconds(10))));
     }
   }
 }

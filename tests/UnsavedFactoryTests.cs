@@ -22,27 +22,31 @@ namespace Privivio.Data.EntityFramework.Blazor.Tests
     }
 
     /// <summary>
-    /// Cancels its token once the first bytes are read, so the copy stops half way.
+    /// Fails once the first bytes are read, so the copy stops half way.
     /// </summary>
-    private class CancellingStream(byte[] bytes, CancellationTokenSource source) : MemoryStream(bytes)
+    private class FailingStream(byte[] bytes, Action fail) : MemoryStream(bytes)
     {
       public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
       {
-        source.Cancel();
+        fail();
         return base.ReadAsync(buffer, CancellationToken.None);
       }
     }
 
-    [Fact]
-    public async Task ACancelledLoadLeavesNoPartialFileAndTheFactoryGoesOn()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task AFailedOrCancelledLoadLeavesNoPartialFileAndTheFactoryGoesOn(bool cancelled)
     {
       var factory = _Unsaved();
       using var source = new CancellationTokenSource();
+      Action fail = cancelled ? source.Cancel : () => throw new IOException();
 
-      await Assert.ThrowsAnyAsync<OperationCanceledException>(() => factory.LoadDatabase(new CancellingStream(new byte[4096], source), source.Token));
+      var thrown = await Assert.ThrowsAnyAsync<Exception>(() => factory.LoadDatabase(new FailingStream(new byte[4096], fail), source.Token));
+      Assert.IsAssignableFrom(cancelled ? typeof(OperationCanceledException) : typeof(IOException), thrown);
 
       Assert.False(File.Exists(_DataSource + "_v1"));
-      Assert.Empty(await _Names(factory.CreateDbContextAsync()));
+      Assert.Empty(await _Names(factory.CreateDbContextAsync().WaitAsync(TimeSpan.FromSeconds(10))));
       Assert.Equal(_DataSource + "_v0", factory.CurrentDbFilePath);
     }
   }
