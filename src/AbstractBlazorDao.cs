@@ -8,18 +8,18 @@ namespace Privivio.Data.EntityFramework.Blazor
   public abstract class AbstractBlazorDao<TDbContext> : AbstractEntityFrameworkDao<TDbContext>
     where TDbContext : DbContext, IDaoContext
   {
-    private IPrivivioBlazorDbContextFactory<TDbContext> BlazorFactory;
+    private IPrivivioBlazorDbContextFactory<TDbContext> _blazorFactory;
 
     protected AbstractBlazorDao(IPrivivioBlazorDbContextFactory<TDbContext> blazorFactory)
     {
-      BlazorFactory = blazorFactory;
+      _blazorFactory = blazorFactory;
     }
 
     protected override async Task BeforeRequest(CancellationToken cancellationToken = default)
     {
       // A context exists only from an earlier request; when another writer has moved the shared
       // database on, the old context points at a stale file and is dropped.
-      if (_dbContext != null && BlazorFactory.UpdatedByAnotherOne(cancellationToken))
+      if (_dbContext != null && _blazorFactory.UpdatedByAnotherOne(cancellationToken))
       {
         try
         {
@@ -32,7 +32,7 @@ namespace Privivio.Data.EntityFramework.Blazor
       }
       if (_dbContext == null)
       {
-        _dbContext = await BlazorFactory.CreateDbContextAsync(cancellationToken);
+        _dbContext = await _blazorFactory.CreateDbContextAsync(cancellationToken);
       }
     }
     /// <summary>
@@ -42,8 +42,7 @@ namespace Privivio.Data.EntityFramework.Blazor
     {
       if (_transaction != null) return;
       await base.AfterUpdate(cancellationToken);
-      var factory = BlazorFactory;
-      if (factory is IPrivivioBlazorSavedDbContextFactory<TDbContext> blazorSavedFactory)
+      if (_blazorFactory is IPrivivioBlazorSavedDbContextFactory<TDbContext> blazorSavedFactory)
       {
         // The connection is closed and the context dropped before syncing, so the file copy sees
         // every committed write; the next request opens a fresh context.
