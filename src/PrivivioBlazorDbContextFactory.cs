@@ -73,7 +73,7 @@ public class PrivivioBlazorDbContextFactory<TContext> : IPrivivioBlazorSavedDbCo
                 // Restored under the backup name first, then copied by SQLite backup into the new
                 // versioned file.
                 await _opfsService.RestoreFileToLocalFs(BackupFile, FileName);
-                await DoSwap(BackupConnexionString, ConnexionString, cancellationToken);
+                await CopyDatabase(BackupConnexionString, ConnexionString, cancellationToken);
                 File.Delete(BackupFile);
                 // Knowing the tag stops the next call from reloading the same copy; the tag itself
                 // stays, so other tabs don't reload a copy that only was read.
@@ -126,7 +126,7 @@ public class PrivivioBlazorDbContextFactory<TContext> : IPrivivioBlazorSavedDbCo
             // it is saved.
             try
             {
-                await DoSwap(ConnexionString, "Data Source=" + backupName, cancellationToken);
+                await CopyDatabase(ConnexionString, "Data Source=" + backupName, cancellationToken);
                 await _opfsService.SaveFileFromLocalFs(backupName, FileName);
             }
             finally
@@ -156,7 +156,7 @@ public class PrivivioBlazorDbContextFactory<TContext> : IPrivivioBlazorSavedDbCo
         return _localStorageService[UpdaterTag] != _knownTag;
     }
 
-    private static async Task DoSwap(string source, string target, CancellationToken cancellationToken = default)
+    private static async Task CopyDatabase(string source, string target, CancellationToken cancellationToken = default)
     {
         await using var src = new SqliteConnection(source);
         await using var tgt = new SqliteConnection(target);

@@ -61,7 +61,7 @@ namespace Privivio.Data.EntityFramework.Blazor
           File.Delete(_VersionedFilename);
           _DbVersion++;
           await _opfsService.RestoreFileToLocalFs(_BackupFile, _FileName);
-          await DoSwap(_BackupConnexionString, _ConnexionString, cancellationToken);
+          await CopyDatabase(_BackupConnexionString, _ConnexionString, cancellationToken);
           File.Delete(_BackupFile);
           _knownTag = tag;
         }
@@ -110,7 +110,7 @@ namespace Privivio.Data.EntityFramework.Blazor
         // file, is what gets saved.
         try
         {
-          await DoSwap(_ConnexionString, "Data Source=" + backupName, cancellationToken);
+          await CopyDatabase(_ConnexionString, "Data Source=" + backupName, cancellationToken);
           await _opfsService.SaveFileFromLocalFs(backupName, _FileName);
         }
         finally
@@ -144,7 +144,7 @@ namespace Privivio.Data.EntityFramework.Blazor
     /// Copies a whole database from source to target with the SQLite backup API, overwriting the
     /// target.
     /// </summary>
-    private static async Task DoSwap(string source, string target, CancellationToken cancellationToken = default)
+    private static async Task CopyDatabase(string source, string target, CancellationToken cancellationToken = default)
     {
       await using var src = new SqliteConnection(source);
       await using var tgt = new SqliteConnection(target);
