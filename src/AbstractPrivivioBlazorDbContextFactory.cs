@@ -78,7 +78,7 @@ namespace Privivio.Data.EntityFramework.Blazor
     {
       if (_FileName == null)
       {
-        TContext? ctx = null;
+        TContext ctx = null;
         try
         {
           ctx = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
